@@ -54,13 +54,14 @@ Frames(25, _ => { });
 SceneManager.LoadScene("race");
 MGIGameMaster.Instance.FocusCars[0] = focusCar;
 MGIGameMaster.Instance.PhysicsStarted = true;
-Console.WriteLine("race: the focus car circles at 40 m/s, turning 2.4 degrees a tick");
+const float turn = 2.4f;
+var radius = 40 * Time.fixedDeltaTime / (turn * Mathf.Deg2Rad);
+Console.WriteLine($"race: the focus car circles at 40 m/s, turning {turn} degrees a tick");
 Frames(150, i =>
 {
-    var heading = i * 2.4f * Mathf.Deg2Rad;
-    var radius = 40 * Time.fixedDeltaTime / (2.4f * Mathf.Deg2Rad);
+    var heading = i * turn * Mathf.Deg2Rad;
     car.position = new Vector3(radius * (1 - (float)Math.Cos(heading)), 0, radius * (float)Math.Sin(heading));
-    car.rotation = Quaternion.Euler(0, i * 2.4f, 0);
+    car.rotation = Quaternion.Euler(0, i * turn, 0);
     MGIGameMaster.Instance.FocusCarStats.elapsed_lap_time = i * Time.fixedDeltaTime;
 });
 Loader.Unload();
