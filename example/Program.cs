@@ -1,6 +1,6 @@
-// The game's part, on the stand-ins in stubs/: sets up a race, loads the plug-in (with "init", through
-// the delayed start), runs a menu with no focus car, then three seconds of race frames at the fixed
-// step in real time, and unloads it.
+// The game's part, on the stand-ins in stubs/: starts the engine on this thread, sets up a race, loads
+// the plug-in (with "init", through the delayed start), runs a menu with no focus car, then three
+// seconds of race frames at the fixed step in real time, and unloads it.
 using System;
 using System.Diagnostics;
 using System.Threading;
@@ -19,6 +19,7 @@ controls.State.Analog[GameAnalogControlType.Throttle] = 0.75f;
 controls.State.Analog[GameAnalogControlType.Brake] = 0.1f;
 controls.State.Analog[GameAnalogControlType.Clutch] = 0.05f;
 var tyre = new LTireStatus { wear = 0.95f, inner_temp = 82, middle_temp = 80, outer_temp = 78 };
+GameObject.StartEngine();
 
 MGIGameMaster.Instance = new MGIGameMaster();
 MGIOptionsHub.Instance = new MGIOptionsHub();
@@ -27,7 +28,7 @@ CarList.Instance = new CarList { RacingCarCount = 4 };
 foreach (var name in new[] { "Ann Lee", "Bo Diaz", "Cy Park", "Di Shaw" })
     CarList.Instance.Cars.Add(new CarListEntry { driver_name = name });
 MGIProviderManager.Instance = new MGIProviderManager();
-MGIProviderManager.Instance.DefaultChassis.fuel_capacity = 68;
+MGIProviderManager.Instance.DefaultChassis.fuel_capacity = 18;
 MGIPhysXProvider.Instance = new MGIPhysXProvider();
 MGIPhysXProvider.Instance.CarPackets[focusCar] = packet;
 MGIPhysXProvider.Instance.CarTransforms[focusCar] = car;
@@ -36,7 +37,7 @@ InputSys.Instance = new InputSys();
 InputSys.Instance.Players.Add(controls);
 PhysDLL.CarComponentStatus[focusCar] = new LCarComponentStatus
 {
-    fuel = 60, est_fuel_per_lap = 1.5f, oil_temp = 110, water_temp = 95,
+    fuel = 16, est_fuel_per_lap = 0.4f, oil_temp = 110, water_temp = 95,
     damage_amount = new float[4], tire_status = new[] { tyre, tyre, tyre, tyre },
 };
 

@@ -1,9 +1,11 @@
 // Stand-in for the Unity engine (UnityEngine.dll), which can't be had here: only the members that
-// the plug-in calls, plus GameObject.RunFrame for the game's part. Objects, scene loads, rotations
-// and the frame loop work for real; GUI.Label prints its text on the console, the stand-in's screen.
+// the plug-in calls, plus GameObject.StartEngine and RunFrame for the game's part. Objects (made on the
+// main thread only), scene loads, rotations, the frame loop and the main thread's synchronization
+// context work for real; GUI.Label prints its text on the console, the stand-in's screen.
 using System;
 using System.Collections.Generic;
 using System.Reflection;
+using System.Threading;
 using N = System.Numerics;
 
 namespace UnityEngine
@@ -25,10 +27,24 @@ namespace UnityEngine
         internal static readonly List<GameObject> live = new List<GameObject>();
         internal bool keep;
         readonly List<MonoBehaviour> components = new List<MonoBehaviour>();
+        static Thread mainThread;
+        static readonly FrameContext frameContext = new FrameContext();
 
         public GameObject()
         {
+            if (Thread.CurrentThread != mainThread)
+                throw new InvalidOperationException("GameObjects can be made on the main thread only.");
             lock (live) live.Add(this);
+        }
+
+        /// <summary>
+        /// Not a Unity API: makes the calling thread the engine's main thread, as the engine's start
+        /// does, with a synchronization context whose posts run at the start of the next frame.
+        /// </summary>
+        public static void StartEngine()
+        {
+            mainThread = Thread.CurrentThread;
+            SynchronizationContext.SetSynchronizationContext(frameContext);
         }
 
         public T AddComponent<T>() where T : MonoBehaviour, new()
@@ -39,17 +55,40 @@ namespace UnityEngine
         }
 
         /// <summary>
-        /// Not a Unity API: runs one frame as the engine does, FixedUpdate and then OnGUI, found by
-        /// name on the components of every live object.
+        /// Not a Unity API: runs one frame as the engine does: what was posted to the main thread,
+        /// then FixedUpdate and OnGUI, found by name on the components of every live object.
         /// </summary>
         public static void RunFrame()
         {
+            frameContext.RunPosted();
             GameObject[] objects;
             lock (live) objects = live.ToArray();
             foreach (var name in new[] { "FixedUpdate", "OnGUI" })
                 foreach (var o in objects)
                     foreach (var c in o.components)
                         c.GetType().GetMethod(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)?.Invoke(c, null);
+        }
+    }
+
+    sealed class FrameContext : SynchronizationContext
+    {
+        readonly List<Action> posted = new List<Action>();
+
+        public override void Post(SendOrPostCallback d, object state)
+        {
+            lock (posted) posted.Add(() => d(state));
+        }
+
+        internal void RunPosted()
+        {
+            Action[] due;
+            lock (posted)
+            {
+                due = posted.ToArray();
+                posted.Clear();
+            }
+            foreach (var action in due)
+                action();
         }
     }
 

@@ -30,12 +30,14 @@ public class ExporterTests : IDisposable
     // which is turned 90 degrees from world Z to face world X.
     public ExporterTests()
     {
+        GameObject.StartEngine();
         MGIGameMaster.Instance = master;
         MGIOptionsHub.Instance = new MGIOptionsHub();
         CarList.Instance = new CarList { RacingCarCount = 4 };
         foreach (var name in new[] { "A", "B", "Focus Driver", "D", "Pace Car" })
             CarList.Instance.Cars.Add(new CarListEntry { driver_name = name });
         MGIProviderManager.Instance = new MGIProviderManager();
+        MGIProviderManager.Instance.DefaultChassis.fuel_capacity = 18;
         MGIPhysXProvider.Instance = new MGIPhysXProvider();
         MGIPhysXProvider.Instance.CarTransforms[FocusCar] = car;
         MGIPhysXProvider.Instance.CarPackets[FocusCar] = new LCarPacket
@@ -52,7 +54,7 @@ public class ExporterTests : IDisposable
         InputSys.Instance.Players.Add(controls);
         PhysDLL.CarComponentStatus[FocusCar] = new LCarComponentStatus
         {
-            fuel = 37.9f, damage_amount = new float[0],
+            fuel = 10, damage_amount = new float[0],
             tire_status = new[] { new LTireStatus(), new LTireStatus(), new LTireStatus { wear = 0.5f, inner_temp = 70, middle_temp = 71, outer_temp = 72 }, new LTireStatus() },
         };
     }
@@ -86,7 +88,8 @@ public class ExporterTests : IDisposable
         var motion = json["MotionValues"];
         Assert.Equal(0, (float)motion["VelocityX"], 2);
         Assert.Equal(40, (float)motion["ValocityZ"], 2);
-        Assert.Equal(10, (float)json["CarComponentStatus"]["FuelLiters"], 4);
+        Assert.Equal(37.9f, (float)json["CarComponentStatus"]["FuelLiters"], 4);
+        Assert.Equal(68.22f, (float)json["FuelCapacityLiters"], 4);
         var tyre = json["CarComponentStatus"]["TireStatus"][2];
         Assert.Equal(new[] { 0.5f, 70, 71, 72 }, new[] { "Wear", "InnerTemp", "MiddleTemp", "OuterTemp" }.Select(k => (float)tyre[k]));
         Assert.Equal("Focus Driver", (string)json["DriverName"]);

@@ -26,14 +26,18 @@ namespace SHTelemetryExporter
 
         public static void Init()
         {
+            var mainThreadContext = System.Threading.SynchronizationContext.Current;
             var thread = new System.Threading.Thread(new System.Threading.ThreadStart(() =>
             {
-                // Runs on a background thread after a fixed delay, so the object is created off
-                // the Unity main thread.
+                // Waits on a background thread for a fixed delay, then hands the creation back to
+                // the Unity main thread, the only one that may create Unity objects.
                 System.Threading.Thread.Sleep(10000);
-                gameObject = new GameObject();
-                gameObject.AddComponent<TelemetryExporter>();
-                GameObject.DontDestroyOnLoad(gameObject);
+                mainThreadContext.Post(_ =>
+                {
+                    gameObject = new GameObject();
+                    gameObject.AddComponent<TelemetryExporter>();
+                    GameObject.DontDestroyOnLoad(gameObject);
+                }, null);
             }));
             thread.Start();
         }

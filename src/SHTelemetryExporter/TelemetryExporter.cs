@@ -148,7 +148,7 @@ namespace SHTelemetryExporter
                         Cluth = this.get_analog(controls, GameAnalogControlType.Clutch),
                         Brake = this.get_analog(controls, GameAnalogControlType.Brake),
                         Throttle = this.get_analog(controls, GameAnalogControlType.Throttle),
-                        FuelCapacityLiters = MGIProviderManager.GetGlobal().GetDefaultChassis().fuel_capacity,
+                        FuelCapacityLiters = MGIProviderManager.GetGlobal().GetDefaultChassis().fuel_capacity * 3.79f,
                         MotionValues = telemetryMotionValues
 
 
@@ -184,10 +184,9 @@ namespace SHTelemetryExporter
             var model = new GSIReader.NascarHeat.CarComponentStatus();
 
             model.DamageAmount = lCarComponentStatus.damage_amount;
-            // Divides the game's fuel values by 3.79, a gallons-to-litres style factor, which
-            // labels them as litres.
-            model.EstimatedFuelPerLapLiters = lCarComponentStatus.est_fuel_per_lap / 3.79f;
-            model.FuelLiters = lCarComponentStatus.fuel / 3.79f;
+            // Multiplies the game's fuel values, in gallons, by 3.79 litres a gallon.
+            model.EstimatedFuelPerLapLiters = lCarComponentStatus.est_fuel_per_lap * 3.79f;
+            model.FuelLiters = lCarComponentStatus.fuel * 3.79f;
             model.OilTemp = lCarComponentStatus.oil_temp;
             model.TireStatus = new TireStatus[4];
             for (int i = 0; i < 4; i++)
