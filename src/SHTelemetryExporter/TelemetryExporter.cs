@@ -169,14 +169,15 @@ namespace SHTelemetryExporter
         /// </summary>
         public static float CalculateAngularChange(float sourceA, float targetA)
         {
-            sourceA = sourceA * 57.2957795f;
-            targetA = targetA * 57.2957795f;
-            float num = targetA - sourceA;
-            float num2 = Mathf.Sign(num);
+            sourceA = sourceA * Mathf.Rad2Deg;
+            targetA = targetA * Mathf.Rad2Deg;
+            float difference = targetA - sourceA;
+            float sign = Mathf.Sign(difference);
             // Wraps the difference into -180..180 degrees before restoring the sign. Example: 350
-            // to 10 degrees gives num -340, (340+180)%360-180 = -20, times sign -1 = +20 degrees.
-            float t2 = (Mathf.Abs(num) + 180.0f) % 360.0f - 180.0f;
-            return t2 * num2 * 0.0174532924f;
+            // to 10 degrees gives difference -340, (340+180)%360-180 = -20, times sign -1 = +20
+            // degrees.
+            float wrapped = (Mathf.Abs(difference) + 180.0f) % 360.0f - 180.0f;
+            return wrapped * sign * Mathf.Deg2Rad;
         }
 
         private CarComponentStatus Convert(PhysType.LCarComponentStatus lCarComponentStatus)
