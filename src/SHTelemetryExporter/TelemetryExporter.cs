@@ -306,16 +306,16 @@ namespace SHTelemetryExporter
             }
             return null;
         }
-        protected static Transform get_focus_car_transform(int carIdx)
+        protected static Transform get_focus_car_transform(int viewport_idx)
         {
             Transform result = null;
-            MGIGameMaster nLGameMaster = MGIGameMaster.TryGlobal();
-            MGIPhysXProvider nLPhysXProvider = MGIPhysXProvider.GetGlobal();
+            MGIGameMaster gameMaster = MGIGameMaster.TryGlobal();
+            MGIPhysXProvider physXProvider = MGIPhysXProvider.GetGlobal();
             // Returns null until physics has started and the index has a focus car.
-            if (nLPhysXProvider != null && nLGameMaster != null && nLGameMaster.HasPhysicsStarted() && nLGameMaster.IsFocusCar(carIdx))
+            if (physXProvider != null && gameMaster != null && gameMaster.HasPhysicsStarted() && gameMaster.IsFocusCar(viewport_idx))
             {
-                int nDAUCarID = MGIGameMaster.GetGlobal().GetFocusCar(carIdx);
-                result = nLPhysXProvider.GetCarTransform(nDAUCarID);
+                int carIdx = MGIGameMaster.GetGlobal().GetFocusCar(viewport_idx);
+                result = physXProvider.GetCarTransform(carIdx);
             }
             return result;
         }
