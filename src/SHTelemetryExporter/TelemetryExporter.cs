@@ -206,15 +206,15 @@ namespace SHTelemetryExporter
         /// Boxes the struct, pins it and reads it back as T. The handle is freed only if
         /// PtrToStructure does not throw.
         /// </summary>
-        private static T CopyStruct<T>(object s1)
+        private static T CopyStruct<T>(object source)
         {
-            var h = GCHandle.Alloc(s1, GCHandleType.Pinned);
-            var ptr = h.AddrOfPinnedObject();
+            var handle = GCHandle.Alloc(source, GCHandleType.Pinned);
+            var ptr = handle.AddrOfPinnedObject();
 
-            var s2 = (T)Marshal.PtrToStructure(ptr, typeof(T));
-            h.Free();
+            var copy = (T)Marshal.PtrToStructure(ptr, typeof(T));
+            handle.Free();
 
-            return s2;
+            return copy;
         }
 
         private TelemetryCarPacket ToPacket(PhysType.LCarPacket packet)
@@ -258,20 +258,20 @@ namespace SHTelemetryExporter
             };
         }
 
-        private Wheel Convert(PhysType.LWheelPacket wheel_lf)
+        private Wheel Convert(PhysType.LWheelPacket wheel)
         {
             return new Wheel()
             {
-                skid_amount = wheel_lf.skid_amount,
-                speed = wheel_lf.speed,
-                wheel_flags = wheel_lf.wheel_flags,
-                surface = (TelemetrySurfaceType)wheel_lf.surface,
-                lat_terrain_speed = wheel_lf.lat_terrain_speed,
-                lon_terrain_speed = wheel_lf.lon_terrain_speed,
-                brake_pressure = wheel_lf.brake_pressure,
-                wheel_speed_diff = wheel_lf.wheel_speed_diff,
-                wheel_slip = wheel_lf.wheel_slip,
-                wheel_vert_pressure = wheel_lf.wheel_vert_pressure
+                skid_amount = wheel.skid_amount,
+                speed = wheel.speed,
+                wheel_flags = wheel.wheel_flags,
+                surface = (TelemetrySurfaceType)wheel.surface,
+                lat_terrain_speed = wheel.lat_terrain_speed,
+                lon_terrain_speed = wheel.lon_terrain_speed,
+                brake_pressure = wheel.brake_pressure,
+                wheel_speed_diff = wheel.wheel_speed_diff,
+                wheel_slip = wheel.wheel_slip,
+                wheel_vert_pressure = wheel.wheel_vert_pressure
             };
         }
 
