@@ -27,7 +27,7 @@ namespace SHTelemetryExporter
         public static void Init()
         {
             var mainThreadContext = System.Threading.SynchronizationContext.Current;
-            var thread = new System.Threading.Thread(new System.Threading.ThreadStart(() =>
+            var thread = new System.Threading.Thread(() =>
             {
                 // Waits on a background thread for a fixed delay, then hands the creation back to
                 // the Unity main thread, the only one that may create Unity objects.
@@ -38,7 +38,7 @@ namespace SHTelemetryExporter
                     gameObject.AddComponent<TelemetryExporter>();
                     GameObject.DontDestroyOnLoad(gameObject);
                 }, null);
-            }));
+            });
             thread.Start();
         }
     }
